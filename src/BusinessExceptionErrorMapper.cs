@@ -24,9 +24,13 @@ public sealed class BusinessExceptionErrorMapper : IExceptionErrorMapper
             return false;
         }
 
-        // The copy uses case-insensitive keys, so keys that differ only by case make this
-        // constructor throw.
-        var data = new Dictionary<string, object?>(businessException.Data, StringComparer.OrdinalIgnoreCase);
+        // The copy uses case-insensitive keys, so keys that differ only by case fold into one
+        // entry and the later value wins.
+        var data = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in businessException.Data)
+        {
+            data[entry.Key] = entry.Value;
+        }
 
         info = new ErrorInfo(businessException.Code, data);
 

@@ -29,6 +29,7 @@ public static class ErrorHandlingExtensions
         // TryAddEnumerable keeps this mapper from being added twice if the method runs again.
         // Other IExceptionErrorMapper implementations can still be registered alongside it.
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IExceptionErrorMapper, BusinessExceptionErrorMapper>());
+        services.TryAddSingleton<ErrorStatusCodeResolver>();
         // An IErrorResponseFactory the host registered before this call stays in place.
         services.TryAddSingleton<IErrorResponseFactory, ErrorResponseFactory>();
 
