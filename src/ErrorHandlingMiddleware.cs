@@ -17,11 +17,6 @@ namespace LORVAFEN.ErrorHandling.AspNetCore;
 /// </summary>
 public sealed class ErrorHandlingMiddleware
 {
-    /// <summary>
-    /// A non-standard status recorded for a request the client abandoned. No body goes with it.
-    /// </summary>
-    private const int ClientClosedRequest = 499;
-
     private readonly RequestDelegate _next;
     private readonly ErrorResponseWriterContext _writer;
 
@@ -63,7 +58,7 @@ public sealed class ErrorHandlingMiddleware
             // emitting a misleading 500 for a response nobody receives.
             if (!context.Response.HasStarted)
             {
-                context.Response.StatusCode = ClientClosedRequest;
+                context.Response.StatusCode = StatusCodes.Status499ClientClosedRequest;
             }
         }
         catch (Exception exception) when (!context.Response.HasStarted)
